@@ -1,0 +1,66 @@
+using System;
+using System.Timers;
+using AnalyzerInterface;
+
+namespace MarketDataEngine
+{
+    internal class MarketDataThread
+    {
+        Timer _timer;
+
+        public int TimerInterval
+        {
+            get { return (int) _timer.Interval; }
+            set { _timer.Interval = value; }
+        }
+
+        public MarketDataThread()
+        {
+            _timer = new Timer(1000);
+            _timer.AutoReset = false;
+            _timer.Elapsed += m_timer_Elapsed;
+            _timer.Start();
+        }
+
+        public void StopTimer()
+        {
+            _timer.Stop();
+        }
+
+        public void StartTimer()
+        {
+            lock (_timer)
+            {
+                _timer.Start();
+            }
+        }
+
+        public bool Stopped
+        {
+            get { return !_timer.Enabled; }
+        }
+        
+        public delegate void OnTimerDelegate();
+
+        public event OnTimerDelegate OnTimer;
+
+        private void m_timer_Elapsed(object sender, ElapsedEventArgs e)
+        {
+            lock (_timer)
+            { 
+                if (OnTimer != null)
+                {
+                    try
+                    {
+                        OnTimer();
+                    }
+                    catch(Exception ex)
+                    {
+                        LogHelper.For(this).Error("Exception in timer thread", ex);
+                    }
+                }
+                _timer.Start();
+            }
+        }
+   }
+}

@@ -1,0 +1,38 @@
+using OptionsCache;
+using AnalyzerInterface;
+
+namespace MarketDataEngine
+{
+    public abstract class AverageSumHandler : HandlerBase
+    {
+        public AverageSumHandler(string field) : base(field)
+        {
+        }
+
+        public override NVP Process(ISpreadWithValues sw)
+        {
+            double sum = 0.0;
+            int multiplier = 1;
+
+            foreach (var sl in sw.Spread.Legs)
+            {
+                double v = 0;
+                if (sl.DataRow[this.FieldName].Empty)
+                    return new NVP(this.FieldName, null);
+                v = (sl.DataRow[this.FieldName] as Synchronized<double>).Value;
+                sum += sl.Ratio * v;
+                if (sl.DataRow.IsOption())
+                {
+                    multiplier = sl.DataRow.ContractSize.Value;
+                    sum *= multiplier;
+                }
+                else if (sl.DataRow.IsUnderlying())
+                {
+                    sum += sl.Ratio * v;
+                }
+            }
+            sum /= multiplier;
+            return new NVP(this.FieldName, sum);
+        }
+    }
+}

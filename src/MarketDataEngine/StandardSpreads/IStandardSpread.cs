@@ -1,0 +1,6 @@
+using AnalyzerInterface;
+
+namespace MarketDataEngine
+{
+    public delegate void EngineConnectionStatusEventHandler(object sender, EngineConnectionStatus status);
+}
