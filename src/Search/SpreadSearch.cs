@@ -457,7 +457,7 @@ namespace MarketDataEngine
              
             var res = new OCCalcResults();
             if (_engine.GraphCalculator.CalculateProjectedPoint(s, settings.EndingDate, settings.ProjectedAssetPrice,
-                                                                VolatilityStrategy, res) == false)
+                                                                VolatilityStrategy, res, _engine.CoreCalculator.UseMidPrice) == false)
             {
                 return null;
             }

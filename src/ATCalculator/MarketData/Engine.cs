@@ -1,6 +1,5 @@
 using AnalyzerInterface;
 using AnalyzerInterface.Historical;
-using Extreme.Numerics;
 using log4net;
 using System.Collections.Concurrent;
 using System.ComponentModel;

@@ -8,6 +8,7 @@ using System.Linq;                      // For LINQ queries
 using TradeStation.MarketData.Common;
 using TradeStation.MarketData.Interop;
 using TradeStation.MarketData.Interop.CAL;
+using CAL = TradeStation.MarketData.Interop.CAL;
 using TradeStation.MarketData.Common.Interfaces;
 using System.Threading;                  // For cancellation token
 using System.Collections.Concurrent;
@@ -1329,7 +1330,7 @@ namespace MarketDataEngine
                 scat = SymbolCategory.Future;
             }
 
-            OptionType ostype = otype;
+            OptionType ostype = (OptionType)otype;
             SymbolLookupCriteria slc = SymbolLookupCriteria.CreateOptionChain(mask, ostype, expirations,
                                                                                 expDateBelow, expDateAbove,
                                                                                 strikes, strikesBelow, strikesAbove,

@@ -3,7 +3,6 @@ using MarketDataEngine.Utils;
 using AnalyzerInterface;
 using OptionsCache;
 using OptionsComplex2010;
-using MarketData;
 using System.Runtime.CompilerServices;
 using System.Resources;
 

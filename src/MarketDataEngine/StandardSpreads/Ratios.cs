@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using AnalyzerInterface;
+using MarketDataEngine.Utils;
 
 namespace MarketDataEngine.StandardSpreads
 {

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using AnalyzerInterface;
 using System.Threading.Tasks;
-using MarketData;
 using TradeStation.MarketData.Interop;
-using ObviLor.Algorithm;
-using MarketData.Interop;
 using AnalyzerInterface.Contract;
 
 namespace MarketDataEngine
