@@ -206,17 +206,14 @@ namespace OptionsComplex2010
             }
             else
             {
-                lo = 0;
-                if (o.With(1e-9).Price(vol, o.Rate) < target)
+                lo = 1e-9;
+                if (o.With(lo).Price(vol, o.Rate) < target)
                     return double.NaN;
             }
-            for (int i = 0; i < 60; i++)
-            {
-                double mid = (lo + hi) / 2;
-                bool below = o.With(mid).Price(vol, o.Rate) < target;
-                if (below == o.Call) lo = mid; else hi = mid;
-            }
-            double s = (lo + hi) / 2;
+            Func<double, double> excess = x => o.With(x).Price(vol, o.Rate) - target;
+            if (excess(hi) < 0)
+                return double.NaN;
+            double s = Brent(excess, lo, hi, excess(lo), excess(hi));
             return (o.Call ? s / s0 - 1 : 1 - s / s0) * 100;
         }
 
@@ -339,9 +336,12 @@ namespace OptionsComplex2010
             double sigma = Math.Max(vol, 2 * Math.Abs(b) * Math.Sqrt(dt));
             double u = Math.Exp(sigma * Math.Sqrt(dt)), d = 1 / u;
             double p = (Math.Exp(b * dt) - d) / (u - d), disc = Math.Exp(-rate * dt);
+            var price = new double[2 * n + 1];
+            for (int k = 0; k <= 2 * n; k++)
+                price[k] = Spot * Math.Pow(u, k - n);
             var v = new double[n + 1];
             for (int j = 0; j <= n; j++)
-                v[j] = Payoff(Spot * Math.Pow(u, 2 * j - n));
+                v[j] = Payoff(price[2 * j]);
             double f10 = 0, f11 = 0, f20 = 0, f21 = 0, f22 = 0;
             for (int i = n - 1; i >= 0; i--)
             {
@@ -349,7 +349,7 @@ namespace OptionsComplex2010
                 {
                     v[j] = disc * (p * v[j + 1] + (1 - p) * v[j]);
                     if (American)
-                        v[j] = Math.Max(v[j], Payoff(Spot * Math.Pow(u, 2 * j - i)));
+                        v[j] = Math.Max(v[j], Payoff(price[2 * j - i + n]));
                 }
                 if (i == 2) { f20 = v[0]; f21 = v[1]; f22 = v[2]; }
                 if (i == 1) { f10 = v[0]; f11 = v[1]; }

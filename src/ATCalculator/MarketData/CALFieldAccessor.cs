@@ -45,7 +45,17 @@ namespace MarketDataEngine
             this._dic = dic;
         }
 
-        static CALField[] calFields;
+        static CALField[] calFields =
+        {
+            CALField.Symbol, CALField.UnderlyingSymbol, CALField.Root, CALField.ExchangeListed, CALField.CountryCode,
+            CALField.Category, CALField.MinMove, CALField.BaseCode, CALField.SessionStateFlags, CALField.OptionSubsettype,
+            CALField.OptionType, CALField.Expiry, CALField.Strike, CALField.OptionStyle, CALField.Divisor,
+            CALField.OptionUnderlying, CALField.QuoteDescription, CALField.Beta, CALField.LocalTimeOffset,
+            CALField.ExchangeTimeOffset, CALField.MinutesDelayed, CALField.Ask, CALField.Bid, CALField.AskSize,
+            CALField.BidSize, CALField.Last, CALField.High, CALField.Low, CALField.ClosePrice, CALField.PreviousClose,
+            CALField.High52Wk, CALField.Low52Wk, CALField.Volume, CALField.PrevVolume, CALField.PutVolume,
+            CALField.CallVolume, CALField.Open, CALField.OpenInterest
+        };
 
         public static CALField[] CALFields
         {

@@ -1222,6 +1222,8 @@ namespace MarketDataEngine
             instr.NetChgPct.Value = fa.NetChgPct;
             instr.High52Wk.Value = fa.High52Wk;
             instr.Low52Wk.Value = fa.Low52Wk;
+            instr.PutVol.Value = fa.PutVol;
+            instr.CallVol.Value = fa.CallVol;
 
             if (instr.IsOption())
             {

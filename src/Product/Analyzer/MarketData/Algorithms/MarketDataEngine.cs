@@ -390,6 +390,7 @@ namespace MarketDataEngine
         {
             m_irateCalc.Tick();
             MarketDataSpreadCalculator.Tick();
+            MarketDataReader.Tick();
             m_coreCalc.Tick(LoadedSymbol, wrapper.GetSubscribedSymbols());
             if (string.IsNullOrEmpty(LoadedSymbol)) return;
             m_histVolCalc.Tick(LoadedSymbol);
