@@ -211,7 +211,7 @@ namespace OptionsComplex2010
                     return double.NaN;
             }
             Func<double, double> excess = x => o.With(x).Price(vol, o.Rate) - target;
-            if (excess(hi) < 0)
+            if (o.Call && excess(hi) < 0)
                 return double.NaN;
             double s = Brent(excess, lo, hi, excess(lo), excess(hi));
             return (o.Call ? s / s0 - 1 : 1 - s / s0) * 100;

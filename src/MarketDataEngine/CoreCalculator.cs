@@ -312,6 +312,7 @@ namespace MarketDataEngine
                         double T = (item.EndTradingTime.Value.ToOADate() - calcTime.ToOADate()) / 365;
 
                         item.ProbabilityITM.Value = OCTools.ProbabilityOfExpiring(OCS.OptionType, OCS.AssetPrice, item.Strike.Value, T, stockPrice, OCS.Rate);
+                        item.ProbabilityOfTouch.Value = OCTools.ProbabilityOfTouch(OCS.OptionType, OCS.AssetPrice, item.Strike.Value, T, stockPrice, OCS.Rate);
 
                         
                         double break_even = OCS.OptionType == 2 ? item.Strike.Value + OCS.OptionPrice : item.Strike.Value - OCS.OptionPrice;

@@ -36,8 +36,8 @@ namespace MarketDataEngine
 
         private const double MinDaysToExpiration = 8.0;
         private const double MaxDaysToExpiration = 270.0;
-        private const int BuyPut = 2;
-        private const int BuyCall = 3;
+        private const int BuyPut = 3;
+        private const int BuyCall = 2;
 
         public event OnDataDelegate OnExpirationIV;
 
