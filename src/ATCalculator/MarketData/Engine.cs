@@ -164,7 +164,7 @@ namespace MarketDataEngine
         private void UpdateChartData(ChartBar r)
         {
 
-            if (currentData.Count > BarsBack)
+            if (currentData.Count >= BarsBack)
                 currentData.RemoveAt(0);
 
             var id = currentData.ToList().FindIndex(b => b.Date > r.Date);
