@@ -206,7 +206,8 @@ namespace MarketDataEngine
                 if (_needChainRecalc)
 				{
 					IEnumerable<string> subsymb = Queries.OptionSymbolsForUnderlying(dataSet.Instruments, CurrentSymbol);
-                    _needChainRecalc = !Calculate(subsymb);
+                    _needChainRecalc = false;
+                    if (!Calculate(subsymb)) _needChainRecalc = true;
 
                     // расчет с таким кол-вом параметров нужен, чтобы запись попала под фильтр "последние обновления"
                     _volApproximator.Calculate(CurrentSymbol);

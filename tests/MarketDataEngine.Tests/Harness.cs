@@ -69,13 +69,13 @@ namespace MarketDataEngine.Tests
         }
 
         /// <summary>Calls and puts of each expiration and strike, bid and ask a cent around the model's price at the volatility.</summary>
-        public MarketData Options(string underlying, double spot, int[] days, double[] strikes, double vol = Vol, bool american = false, int category = 3, string root = null)
+        public MarketData Options(string underlying, double spot, int[] days, double[] strikes, Func<double, double> volOfStrike = null, bool american = false, int category = 3, string root = null)
         {
             foreach (var expiry in days.Select(Expiry))
                 foreach (var strike in strikes)
                     foreach (var type in new[] { OptionType.Call, OptionType.Put })
                     {
-                        var p = Math.Round(ModelPrice(spot, type, strike, expiry, vol, american), 6);
+                        var p = Math.Round(ModelPrice(spot, type, strike, expiry, volOfStrike == null ? Vol : volOfStrike(strike), american), 6);
                         Quote(OptionSymbol(underlying, expiry, type, strike), category, "UnderlyingSymbol", underlying, "Root", root ?? underlying,
                             "Expiry", expiry.ToString("yyyy-MM-dd"), "Strike", strike, "OptionType", type == OptionType.Call ? 2 : 1,
                             "OptionStyle", american ? 1 : 2, "OptionSubsettype", 1, "Divisor", 100, "SessionStateFlags", 0,
@@ -177,12 +177,12 @@ namespace MarketDataEngine.Tests
             return this[option];
         }
 
-        public static void WaitUntil(Func<bool> condition, int milliseconds = 15000)
+        public static void WaitUntil(Func<bool> condition, string what = "", int milliseconds = 15000)
         {
             var end = DateTime.Now.AddMilliseconds(milliseconds);
             while (!condition())
             {
-                Assert.True(DateTime.Now < end, "timed out waiting");
+                Assert.True(DateTime.Now < end, "timed out waiting " + what);
                 Thread.Sleep(20);
             }
         }

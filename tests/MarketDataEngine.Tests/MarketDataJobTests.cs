@@ -109,7 +109,8 @@ namespace MarketDataEngine.Tests
             for (int k = 1; k <= 10; k++)
                 data.Quote("ESF" + k, 0, "Root", "ES", "Expiry", MarketData.Expiry(30 * k).ToString("yyyy-MM-dd"), "Divisor", 50,
                     "Bid", 5000 + k, "Ask", 5001 + k, "Last", 5000 + k, "ClosePrice", 5000 + k);
-            data.Options("ESF1", 5001, new[] { 20 }, new double[] { 5000 }, category: 1, root: "ES");
+            data.Options("ESF1", 5001, new[] { 20 }, new double[] { 5000 }, category: 1, root: "ES")
+                .Bars("ESF1", Enumerable.Range(0, 30).Select(i => 5000.0 + 10 * (i % 2)).ToList());
             using (var host = new EngineHost(data))
             {
                 Assert.Null(host.Load("@ES").Error);
@@ -117,6 +118,9 @@ namespace MarketDataEngine.Tests
                 Assert.Equal(Enumerable.Range(1, 9).Select(k => "ESF" + k), host.DataSet.Instruments.UnderlyingsForSymbol("@ES").Select(f => f.Symbol.Value));
                 Assert.Equal(50, host["ESF1"].ContractSize.Value);
                 Assert.Equal(2, host.DataSet.Instruments.OptionsForUnderlying("@ES").Count());
+                EngineHost.WaitUntil(() => !host["ESF1"].HstVolatility.Empty && !host["ESF2"].HstVolatility.Empty);
+                Assert.Equal(CalcStatus.Ok, host["ESF1"].HstVolatility.Value.Status);
+                Assert.Equal(CalcStatus.NoData, host["ESF2"].HstVolatility.Value.Status);
 
                 host.Engine.MaxFuturesLoad = 10;
                 Assert.False(host.Engine.IsChainLoaded("@ES"));
