@@ -28,7 +28,7 @@ namespace MarketDataEngine
                 return new NVP(FieldName, "--");
             }
 
-            NVP nvp = new NVP(FieldName, precalc.Data);
+            NVP nvp = new NVP(FieldName, precalc.Data / 100);
             if (precalc.Status == CalcStatus.Estimated)
             {
                 nvp.Value = string.Format("~ {0:0 %}", nvp.Value);

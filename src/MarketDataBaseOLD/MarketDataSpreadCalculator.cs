@@ -332,6 +332,9 @@ namespace MarketDataEngine
         {
             lock (m_lstSpreads)
             {
+                ISpreadWithValues removed;
+                if (_autoSubscribeSpreads && (SpreadRemoving != null) && m_lstSpreads.TryGetValue(spreadID, out removed))
+                    SpreadRemoving(this, new SpreadEventArgs(removed.Spread));
                 m_lstSpreads.Remove(spreadID);
             }
         }

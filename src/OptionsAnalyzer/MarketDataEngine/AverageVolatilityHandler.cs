@@ -34,7 +34,7 @@ namespace MarketDataEngine
                 }
                 else if (InstrumentHelper.IsUnderlying(leg.DataRow))
                 {
-                    if (InstrumentHelper.IsHistVolatilityOK(leg.DataRow))
+                    if (!InstrumentHelper.IsHistVolatilityOK(leg.DataRow))
                         return new NVP(FieldName, null);
 
                     iv = InstrumentHelper.GetHistVolatility(leg.DataRow);

@@ -27,7 +27,7 @@ namespace MarketDataEngine
             if (v == double.MaxValue)
                 return new NVP(FieldName, null);
 
-            return new NVP(FieldName, v*100, "0.00 %");
+            return new NVP(FieldName, v, "0.00 %");
         }
     }
 

@@ -54,10 +54,10 @@ namespace MarketDataEngine.StandardSpreads
             if (stck.Ratio == 0)
                 return false;
             if (OptionType.Call == opt.DataRow.OptType.Value && SpreadHelper.GetSide(stck) != Side.Undefined &&
-                SpreadHelper.GetSide(stck) != SpreadHelper.GetSide(opt))
+                SpreadHelper.GetSide(stck) == SpreadHelper.GetSide(opt))
                 return false;
             if (OptionType.Put == opt.DataRow.OptType.Value && SpreadHelper.GetSide(stck) != Side.Undefined &&
-                SpreadHelper.GetSide(stck) == SpreadHelper.GetSide(opt))
+                SpreadHelper.GetSide(stck) != SpreadHelper.GetSide(opt))
                 return false;
             if (Math.Abs(stck.Ratio) != Math.Abs(opt.Ratio * opt.DataRow.ContractSize.Value))
                 return false;
