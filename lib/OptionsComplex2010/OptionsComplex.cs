@@ -46,7 +46,7 @@ namespace OptionsComplex2010
         public const int THETA = 8;
         public const int VEGA = 16;
         public const int RHO = 32;
-        /// <summary>Solve the volatility at which the model gives OptionPrice.</summary>
+        /// <summary>Solve the volatility at which the model gives OptionPrice (unless PL asks for the price).</summary>
         public const int IV = 64;
         public const int ALL = 127;
     }
@@ -150,12 +150,15 @@ namespace OptionsComplex2010
         public const double HighestVolatility = 15.0;
         private const double LowVolatility = 0.01;
 
-        /// <summary>Prices the option, or solves its implied volatility, and its Greeks, as infoRequested asks.</summary>
+        /// <summary>
+        /// Prices the option, or solves its implied volatility, and its Greeks, as infoRequested asks:
+        /// the volatility is solved when the IV bit is set without the price bit (126 and 64 solve; 127 prices at the volatility given).
+        /// </summary>
         public static void OptionsComplex_RAR(ref OptionsComplexStruct ocs)
         {
             var o = Option.From(ref ocs);
             double vol = ocs.Volatility;
-            if ((ocs.infoRequested & InfoRequested.IV) != 0)
+            if ((ocs.infoRequested & InfoRequested.IV) != 0 && (ocs.infoRequested & InfoRequested.PL) == 0)
             {
                 vol = ImpliedVolatility(o, ocs.OptionPrice);
                 ocs.Volatility = vol;

@@ -115,8 +115,8 @@ namespace MarketDataEngine
             _searchDataModel = model;
             InitDataModel();
 
-            _calc.AddHandler(new LastHandler("Last", false));
-            _calc.AddHandler(_stockVolatilityHandler);
+            _calc.AddHandler(new LastHandler("Last", false), true);
+            _calc.AddHandler(_stockVolatilityHandler, true);
             _calc.SpreadTick += _calc_SpreadTick;
         }
 

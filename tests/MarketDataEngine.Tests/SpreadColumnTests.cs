@@ -183,6 +183,10 @@ namespace MarketDataEngine.Tests
                     var stock = Make(host, "NOBETA", 100);
                     calc.AddSpread(stock);
                     Assert.Contains("NOBETA", host.Wrapper.GetSubscribedSymbols());
+                    calc.UnsubscribeSymbols();
+                    Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
+                    calc.SubscribeSymbols();
+                    Assert.Contains("NOBETA", host.Wrapper.GetSubscribedSymbols());
                     calc.RemoveSpread(stock.SpreadID);
                     Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
 
