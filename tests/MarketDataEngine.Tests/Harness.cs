@@ -173,7 +173,7 @@ namespace MarketDataEngine.Tests
         public IInstrument LoadCalculated(string symbol, string option)
         {
             Assert.Null(Load(symbol).Error);
-            WaitUntil(() => this[option] != null && !this[option].IVOnMid.Empty && !this[option].ProbabilityITM_IV.Empty);
+            WaitUntil(() => this[option] != null && !this[option].IVOnMid.Empty && !this[option].ProbabilityITM_IV.Empty && !this[option].PercentToDouble.Empty);
             return this[option];
         }
 

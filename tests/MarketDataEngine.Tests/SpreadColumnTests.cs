@@ -35,7 +35,7 @@ namespace MarketDataEngine.Tests
         {
             var host = new EngineHost(Data());
             host.LoadCalculated("XYZ", Opt(24, OptionType.Call, 100));
-            EngineHost.WaitUntil(() => host.DataSet.Instruments.OptionsForUnderlying("XYZ").All(o => !o.ProbabilityITM.Empty) && !host["XYZ"].HstVolatility.Empty);
+            EngineHost.WaitUntil(() => host.DataSet.Instruments.OptionsForUnderlying("XYZ").All(o => !o.PercentToDouble.Empty) && !host["XYZ"].HstVolatility.Empty);
             return host;
         }
 
@@ -183,12 +183,16 @@ namespace MarketDataEngine.Tests
                     var stock = Make(host, "NOBETA", 100);
                     calc.AddSpread(stock);
                     Assert.Contains("NOBETA", host.Wrapper.GetSubscribedSymbols());
-                    calc.UnsubscribeSymbols();
-                    Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
-                    calc.SubscribeSymbols();
-                    Assert.Contains("NOBETA", host.Wrapper.GetSubscribedSymbols());
                     calc.RemoveSpread(stock.SpreadID);
                     Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
+                    var manual = new MarketDataSpreadCalculator(false);
+                    manual.AddSpread(stock);
+                    Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
+                    manual.SubscribeSymbols();
+                    Assert.Contains("NOBETA", host.Wrapper.GetSubscribedSymbols());
+                    manual.UnsubscribeSymbols();
+                    Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
+                    manual.Dispose();
 
                     string c1 = Opt(24, OptionType.Call, 100), c2 = Opt(24, OptionType.Call, 105);
                     var v = Make(host, c1, 1, c2, -1);
