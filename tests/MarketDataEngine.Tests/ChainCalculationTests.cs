@@ -91,7 +91,6 @@ namespace MarketDataEngine.Tests
         {
             var expiry = MarketData.Expiry(40).ToString("yyyy-MM-dd");
             var data = WideChain()
-                .Quote("XYZ NOBID", 3, "UnderlyingSymbol", "XYZ", "Root", "XYZ", "Expiry", expiry, "Strike", 100, "OptionType", 2, "OptionStyle", 2, "Divisor", 100, "Ask", 5)
                 .Quote("XYZ CHEAP", 3, "UnderlyingSymbol", "XYZ", "Root", "XYZ", "Expiry", expiry, "Strike", 80, "OptionType", 2, "OptionStyle", 2, "Divisor", 100, "Bid", 15, "Ask", 15.2);
             using (var host = new EngineHost(data))
             {
@@ -100,8 +99,11 @@ namespace MarketDataEngine.Tests
                 EngineHost.WaitUntil(() => !cheap.IVOnMid.Empty);
                 Assert.Equal(IVStatus.Paridty_Long, cheap.IVOnMid.Value.Status);
                 Assert.Equal(0, cheap.IVOnMid.Value.Data);
-                var noBid = host["XYZ NOBID"];
-                Assert.True(noBid.TV.Empty && noBid.Delta.Empty && noBid.Volatility.Empty);
+                var noBid = host[Call];
+                EngineHost.WaitUntil(() => !noBid.TV.Empty);
+                noBid.Bid.Empty = true;
+                host.Engine.InterestRate = 0.031;
+                EngineHost.WaitUntil(() => noBid.TV.Empty && noBid.Delta.Empty && noBid.Volatility.Empty, "the option without a bid emptied");
             }
         }
 
