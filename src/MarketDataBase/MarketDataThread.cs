@@ -24,7 +24,7 @@ namespace MarketDataEngine
 
         public void StopTimer()
         {
-            _timer.Stop();
+            lock (_timer) _timer.Stop();
         }
 
         public void StartTimer()
