@@ -38,40 +38,40 @@ namespace MarketDataEngine.Tests
                 var model = Model(o, MarketData.Vol, InfoRequested.ALL & ~InfoRequested.IV);
                 double mid = (o.Bid.Value + o.Ask.Value) / 2, t = Years(o);
 
-                Assert.Equal(MarketData.Vol, o.IVOnMid.Value.Data, 3);
+                EngineHost.Near(MarketData.Vol, o.IVOnMid.Value.Data, 0.0005);
                 Assert.Equal(IVStatus.OK, o.Volatility.Value.Status);
                 Assert.True(o.Volatility.Value.Data > o.IVOnMid.Value.Data, "the ask's volatility is above the mid's");
-                Assert.Equal(model.Delta, o.Delta.Value, 2);
-                Assert.Equal(model.Gamma, o.Gamma.Value, 3);
-                Assert.Equal(model.Theta, o.Theta.Value, 3);
-                Assert.Equal(model.OptionPrice, o.TV.Value, 2);
-                Assert.Equal(o.TV.Value, o.TV_IV.Value, 2);
-                Assert.Equal(5, o.Intrinsic.Value, 9);
-                Assert.Equal(mid - 5, o.Extrinsic.Value, 9);
-                Assert.Equal(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95, t, MarketData.Vol, MarketData.Rate), o.ProbabilityITM.Value, 3);
-                Assert.Equal(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95 + o.TV.Value, t, MarketData.Vol, MarketData.Rate), o.ProbabilityBE.Value, 3);
-                Assert.Equal(o.ProbabilityITM.Value, o.ProbabilityITM_IV.Value, 2);
+                EngineHost.Near(model.Delta, o.Delta.Value, 0.005);
+                EngineHost.Near(model.Gamma, o.Gamma.Value, 0.0005);
+                EngineHost.Near(model.Theta, o.Theta.Value, 0.0005);
+                EngineHost.Near(model.OptionPrice, o.TV.Value, 0.005);
+                EngineHost.Near(o.TV.Value, o.TV_IV.Value, 0.005);
+                EngineHost.Near(5, o.Intrinsic.Value, 1e-9);
+                EngineHost.Near(mid - 5, o.Extrinsic.Value, 1e-9);
+                EngineHost.Near(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95, t, MarketData.Vol, MarketData.Rate), o.ProbabilityITM.Value, 0.0005);
+                EngineHost.Near(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95 + o.TV.Value, t, MarketData.Vol, MarketData.Rate), o.ProbabilityBE.Value, 0.0005);
+                EngineHost.Near(o.ProbabilityITM.Value, o.ProbabilityITM_IV.Value, 0.005);
                 Assert.Equal(1, o.ProbabilityOfTouch.Value);
                 var otm = host[MarketData.OptionSymbol("XYZ", MarketData.Expiry(40), OptionType.Put, 90)];
-                Assert.Equal(OCTools.ProbabilityOfTouch(OT.PUT, 100, 90, Years(otm), MarketData.Vol, MarketData.Rate), otm.ProbabilityOfTouch.Value, 3);
+                EngineHost.Near(OCTools.ProbabilityOfTouch(OT.PUT, 100, 90, Years(otm), MarketData.Vol, MarketData.Rate), otm.ProbabilityOfTouch.Value, 0.0005);
                 var doubled = Model(o, MarketData.Vol, InfoRequested.PL);
                 doubled.AssetPrice = 100 * (1 + o.PercentToDouble.Value / 100);
-                Assert.Equal(2 * model.OptionPrice, Price(doubled), 2);
+                EngineHost.Near(2 * model.OptionPrice, Price(doubled), 0.005);
 
                 var iv = host.Engine.CoreCalculator.CalculateOptionIV(o, model.OptionPrice);
                 Assert.Equal(IVStatus.OK, iv.Status);
-                Assert.Equal(MarketData.Vol, iv.Data, 3);
+                EngineHost.Near(MarketData.Vol, iv.Data, 0.0005);
                 Assert.Equal(IVStatus.Paridty_Long, host.Engine.CoreCalculator.CalculateOptionIV(o, 4.5).Status);
 
                 host.Engine.CoreCalculator.UseMidPrice = false;
                 var chain = host.DataSet.Instruments.OptionsForUnderlying("XYZ").ToList();
                 EngineHost.WaitUntil(() => chain.All(c => Math.Abs(c.Extrinsic.Value - (c.Ask.Value - c.Intrinsic.Value)) < 1e-9), "ask premium");
-                Assert.Equal(Model(o, o.Volatility.Value.Data, InfoRequested.DELTA).Delta, o.Delta.Value, 2);
+                EngineHost.Near(Model(o, o.Volatility.Value.Data, InfoRequested.DELTA).Delta, o.Delta.Value, 0.005);
 
                 o.IVOnMid.Empty = true;
                 host.Engine.Model = PricingModelId.BlackScholes;
                 EngineHost.WaitUntil(() => !o.IVOnMid.Empty, "model");
-                Assert.Equal(MarketData.Vol, o.IVOnMid.Value.Data, 3);
+                EngineHost.Near(MarketData.Vol, o.IVOnMid.Value.Data, 0.0005);
 
                 host.Engine.SubscribeInstruments(new[] { "XYZ" });
                 host.Provider.ChangeQuote("XYZ", new Dictionary<CALField, object> { { CALField.Last, 101m }, { CALField.ClosePrice, 101m } });
@@ -123,7 +123,7 @@ namespace MarketDataEngine.Tests
                 host.Load("XYZ");
                 EngineHost.WaitUntil(() => !host["XYZ"].HstVolatility.Empty);
                 Assert.Equal(CalcStatus.Ok, host["XYZ"].HstVolatility.Value.Status);
-                Assert.Equal(expected(100), host["XYZ"].HstVolatility.Value.Data, 6);
+                EngineHost.Near(expected(100), host["XYZ"].HstVolatility.Value.Data, 1e-6);
 
                 host.Engine.BarsBack = 50;
                 EngineHost.WaitUntil(() => Math.Abs(host["XYZ"].HstVolatility.Value.Data - expected(50)) < 1e-6);
@@ -201,8 +201,8 @@ namespace MarketDataEngine.Tests
 
                 Assert.All(stats.GetIVPerExpiration(), kv => Assert.Equal(0.25, kv.Value, 3));
                 Assert.Equal(new[] { MarketData.Expiry(24), MarketData.Expiry(52) }, stats.GetIVPerExpiration().Select(kv => kv.Key));
-                Assert.Equal(0.25, host.Engine.GetAverage(o), 3);
-                Assert.Equal(0.25, host.Engine.GetAverage(MarketData.Expiry(26).ToOADate()), 3);
+                EngineHost.Near(0.25, host.Engine.GetAverage(o), 0.0005);
+                EngineHost.Near(0.25, host.Engine.GetAverage(MarketData.Expiry(26).ToOADate()), 0.0005);
                 Assert.Equal(double.MaxValue, host.Engine.GetAverage(host["XYZ"]));
                 EngineHost.WaitUntil(() => raised > 0);
 

@@ -178,9 +178,14 @@ namespace MarketDataEngine.Tests
         public IInstrument LoadCalculated(string symbol, string option)
         {
             Assert.Null(Load(symbol).Error);
-            WaitUntil(() => this[option] != null && !this[option].IVOnMid.Empty && !this[option].ProbabilityITM_IV.Empty && !this[option].PercentToDouble.Empty);
+            WaitUntil(() => this[option] != null && !this[option].IVOnMid.Empty && !this[option].ProbabilityITM_IV.Empty);
+            WaitUntil(() => DataSet.Instruments.OptionsForUnderlying(symbol).All(o => !o.PercentToDouble.Empty), "the whole chain");
             return this[option];
         }
+
+        /// <summary>Values that move with the clock are compared within a tolerance, not by rounding.</summary>
+        public static void Near(double expected, double actual, double tolerance) =>
+            Assert.True(Math.Abs(expected - actual) <= tolerance, string.Format("{0} is not within {1} of {2}", actual, tolerance, expected));
 
         public static void WaitUntil(Func<bool> condition, string what = "", int milliseconds = 15000)
         {

@@ -35,7 +35,7 @@ namespace MarketDataEngine.Tests
         {
             var host = new EngineHost(Data());
             host.LoadCalculated("XYZ", Opt(24, OptionType.Call, 100));
-            EngineHost.WaitUntil(() => host.DataSet.Instruments.OptionsForUnderlying("XYZ").All(o => !o.PercentToDouble.Empty) && !host["XYZ"].HstVolatility.Empty);
+            EngineHost.WaitUntil(() => !host["XYZ"].HstVolatility.Empty);
             return host;
         }
 
