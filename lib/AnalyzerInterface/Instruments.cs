@@ -31,8 +31,6 @@ namespace AnalyzerInterface
 
         public TData Data { get; }
         public TStatus Status { get; }
-
-        public override string ToString() => string.Format("{0} ({1})", Data, Status);
     }
 
     public interface IInstrument

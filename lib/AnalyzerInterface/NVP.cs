@@ -95,11 +95,7 @@ namespace AnalyzerInterface
                 UseForeColor = false;
         }
 
-        public NVP Clone()
-        {
-            var copy = (NVP)MemberwiseClone();
-            return copy;
-        }
+        public NVP Clone() => (NVP)MemberwiseClone();
 
         public int CompareTo(object obj)
         {

@@ -47,16 +47,16 @@ namespace AnalyzerInterface
         {
         }
 
+        /// <summary>A spread of a SpreadType code.</summary>
         public Spread(int type)
         {
             SpreadID = Interlocked.Increment(ref _lastId);
-            Type = type;
             Name = "";
             Legs = new List<ISpreadLeg>();
         }
 
         /// <summary>A copy with legs of its own and a new id.</summary>
-        public Spread(ISpread other) : this(other is Spread s ? s.Type : (int)SpreadType.Underlying)
+        public Spread(ISpread other) : this()
         {
             Name = other.Name;
             Side = other.Side;
@@ -64,7 +64,6 @@ namespace AnalyzerInterface
         }
 
         public int SpreadID { get; }
-        public int Type { get; }
         public string Name { get; set; }
         public Side Side { get; set; }
         public List<ISpreadLeg> Legs { get; }

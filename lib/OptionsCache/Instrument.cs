@@ -89,8 +89,6 @@ namespace OptionsCache
             }
         }
 
-        public override string ToString() => Symbol.Value;
-
         public ISynchronized<string> Symbol => F<string>();
         public ISynchronized<string> UnderlyingSymbol => F<string>();
         public ISynchronized<string> Root => F<string>();

@@ -32,7 +32,5 @@ namespace OptionsCache
         {
             get { lock (_lock) return _empty ? null : (object)_value; }
         }
-
-        public override string ToString() => Empty ? "" : _value?.ToString();
     }
 }

@@ -24,8 +24,6 @@ namespace Extreme.Mathematics
             return new Vector(reuseComponentArray && values.Length == length ? values : values.Take(length).ToArray());
         }
 
-        public int Length => _values.Length;
-        public double this[int index] => _values[index];
         public double[] ToArray() => (double[])_values.Clone();
     }
 }

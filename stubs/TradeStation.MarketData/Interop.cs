@@ -132,7 +132,6 @@ namespace TradeStation.MarketData.Interop
 
     public class SymbolDyn
     {
-        public string Symbol { get; set; }
         public Dictionary<CALField, object> Fields { get; set; }
     }
 
@@ -176,7 +175,7 @@ namespace TradeStation.MarketData.Interop
         public IEnumerable<SymbolDyn> SymbolLookupDyn(string root, SymbolLookupCriteria criteria)
         {
             return _provider.Files.Lookup(root, criteria)
-                .Select(fields => new SymbolDyn { Symbol = (string)fields[CALField.Symbol], Fields = MarketDataFiles.Select(fields, criteria.Fields) })
+                .Select(fields => new SymbolDyn { Fields = MarketDataFiles.Select(fields, criteria.Fields) })
                 .ToList();
         }
     }
