@@ -228,11 +228,19 @@ namespace OptionsComplex2010
                                       : Math.Max(0, (o.Call ? 1 : -1) * (o.Forward - o.Strike) * Math.Exp(-o.Rate * o.Years));
             if (price < bound - 1e-9)
                 return o.Call ? IVConverter.ParityCall : IVConverter.ParityPut;
-            double lo = LowestVolatility, hi = HighestVolatility;
+            double lo = LowestVolatility, hi = 0.5;
             double flo = o.Price(lo, o.Rate) - price;
             if (flo > 0)
                 return o.Call ? IVConverter.UnderflowCall : IVConverter.UnderflowPut;
+            // brackets the root from below: the Crank-Nicolson price stops rising at volatilities its grid cannot resolve
             double fhi = o.Price(hi, o.Rate) - price;
+            while (fhi < 0 && hi < HighestVolatility)
+            {
+                lo = hi;
+                flo = fhi;
+                hi = Math.Min(2 * hi, HighestVolatility);
+                fhi = o.Price(hi, o.Rate) - price;
+            }
             if (fhi < 0)
                 return IVConverter.Overflow;
             double vol = Brent(v => o.Price(v, o.Rate) - price, lo, hi, flo, fhi);

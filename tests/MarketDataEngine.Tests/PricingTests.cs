@@ -69,15 +69,18 @@ namespace MarketDataEngine.Tests
         [InlineData(mdTRC.CRR, osTRC.EUROPEAN, OT.CALL)]
         [InlineData(mdTRC.BS, osTRC.AMERICAN, OT.PUT)]
         [InlineData(mdTRC.BS, osTRC.EUROPEAN, OT.CALL)]
-        public void ImpliedVolatilityRoundTripsAPriceTheModelMade(int model, int style, int type)
+        [InlineData(mdTRC.CRR, osTRC.EUROPEAN, OT.CALL, 50, 45, 0.30, 189)]
+        [InlineData(mdTRC.BS, osTRC.EUROPEAN, OT.CALL, 50, 45, 0.30, 189)]
+        public void ImpliedVolatilityRoundTripsAPriceTheModelMade(int model, int style, int type, double spot = 100, double strike = 105, double vol = 0.37, int days = 90)
         {
-            var o = Ocs(model, type, style, strike: 105, vol: 0.37);
+            var o = Ocs(model, type, style, spot, strike, vol);
+            o.DaysToSettlement = days;
             o.OptionPrice = Price(o);
             o.Volatility = 0;
             o.infoRequested = InfoRequested.IV;
             Binominal.OptionsComplex_RAR(ref o);
             Assert.Equal(IVStatus.OK, IVConverter.GetIvStatus(o.Volatility));
-            Assert.Equal(0.37, IVConverter.GetIv(o.Volatility), 4);
+            Assert.Equal(vol, IVConverter.GetIv(o.Volatility), 4);
         }
 
         private static double Solve(int type, double strike, double price, int style = osTRC.AMERICAN)
