@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using AnalyzerInterface;
@@ -167,10 +166,6 @@ namespace MarketDataEngine.Tests
             if (back) Engine.BackLoadChainAsync(symbol, userData); else Engine.LoadChainAsync(symbol);
             Assert.True(done.Task.Wait(15000), "the load did not complete");
             if (back) Engine.BackLoadChainCompleted -= handler; else Engine.LoadChainCompleted -= handler;
-            // The wrapper forgets its load just after raising the event; a load started before that waits on
-            // Dispatcher.PushFrame, which Mono never wakes from another thread.
-            var pending = typeof(MarketDataWrapper).GetField("_pendingTask", BindingFlags.NonPublic | BindingFlags.Instance);
-            WaitUntil(() => pending.GetValue(Wrapper) == null, "the wrapper to forget the load");
             return done.Task.Result;
         }
 

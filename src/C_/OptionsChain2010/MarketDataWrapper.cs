@@ -216,6 +216,8 @@ namespace MarketDataEngine
                 {
                     // Notify any observers we're done loading, this must be on the UI thread to ensure no
                     // cross threading exception occurs.                    
+                    _pendingTask = null;
+                    _pendingTokenSource = null;
                     if(LoadChainCompleted != null)
                     {
                         var isCancelled = tsk.Result is OperationCanceledException;
@@ -231,8 +233,6 @@ namespace MarketDataEngine
                     // NOTE: MUST be scheduled on the UI thread to ensure proper state machine or risk hanging the
                     // UI. This is because the UI must be in the annotating state for the chart when it is called.
                     // Currently we are using the generic completed event to also re-kick off history loading.
-                    _pendingTask = null;
-                    _pendingTokenSource = null;
 
                 }, m_uiScheduler); // Scheduled on UI thread
             }
