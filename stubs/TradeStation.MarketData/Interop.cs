@@ -240,7 +240,7 @@ namespace TradeStation.MarketData.Interop
             var seconds = criteria.Interval * (criteria.Unit == ChartResolutionUnit.Minute ? 60 : 1);
             return Observable.Create<T>(observer =>
             {
-                var builder = new RealtimeBarBuilder(Math.Max(1, seconds));
+                var builder = new RealtimeBarBuilder(Math.Max(1, seconds), FullQuoteOf(symbol).Volume);
                 Action<string> changed = s =>
                 {
                     var bar = s == symbol ? builder.Add(FullQuoteOf(s), DateTime.UtcNow) : null;
@@ -287,16 +287,20 @@ namespace TradeStation.MarketData.Interop
             return q;
         }
 
-        /// <summary>One bar per interval of seconds from the last prices of the changes; its volume from the change in the day's volume.</summary>
+        /// <summary>
+        /// One bar per interval of seconds from the last prices of the changes; its volume from the change in the day's volume.
+        /// A bar is sent once, finished, by the first change that falls in a later interval.
+        /// </summary>
         private class RealtimeBarBuilder
         {
             private readonly int _seconds;
             private IntradayBar _bar;
-            private uint _volumeAtOpen;
+            private long _volumeBefore;
 
-            public RealtimeBarBuilder(int seconds)
+            public RealtimeBarBuilder(int seconds, uint volume)
             {
                 _seconds = seconds;
+                _volumeBefore = volume;
             }
 
             public IntradayBar Add(FullQuote q, DateTime utcNow)
@@ -305,16 +309,19 @@ namespace TradeStation.MarketData.Interop
                     return null;
                 var last = (double)q.Last;
                 var start = new DateTime(utcNow.Ticks - utcNow.Ticks % (_seconds * TimeSpan.TicksPerSecond), DateTimeKind.Utc);
-                if (_bar == null || _bar.TimeStamp != start)
+                IntradayBar finished = null;
+                if (_bar != null && _bar.TimeStamp != start)
                 {
-                    _bar = new IntradayBar { TimeStamp = start, Status = BarStatus.IsRealtime, Open = last, High = last, Low = last };
-                    _volumeAtOpen = q.Volume;
+                    finished = _bar;
+                    _volumeBefore += finished.TotalVolume;
                 }
+                if (_bar == null || finished != null)
+                    _bar = new IntradayBar { TimeStamp = start, Status = BarStatus.IsRealtime, Open = last, High = last, Low = last };
                 _bar.High = Math.Max(_bar.High, last);
                 _bar.Low = Math.Min(_bar.Low, last);
                 _bar.Close = last;
-                _bar.TotalVolume = q.Volume - (long)_volumeAtOpen;
-                return new IntradayBar { TimeStamp = _bar.TimeStamp, Status = _bar.Status, Open = _bar.Open, High = _bar.High, Low = _bar.Low, Close = _bar.Close, TotalVolume = _bar.TotalVolume };
+                _bar.TotalVolume = q.Volume - _volumeBefore;
+                return finished;
             }
         }
     }

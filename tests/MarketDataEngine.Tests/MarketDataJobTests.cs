@@ -210,13 +210,20 @@ namespace MarketDataEngine.Tests
             {
                 var chart = new BarChartProvider(host.Provider) { ChartResolutionSeconds = 1, BarsBack = 2 };
                 chart.SubscribeBars("XYZ");
-                foreach (var last in new[] { 101m, 102m, 103m })
+                uint volume = 100000;
+                // four changes a second; the first change of the next second finishes the bar
+                foreach (var open in new[] { 101m, 111m, 121m, 131m })
                 {
                     var second = DateTime.UtcNow.Second;
                     EngineHost.WaitUntil(() => DateTime.UtcNow.Second != second);
-                    host.Provider.ChangeQuote("XYZ", Values(CALField.Last, last));
+                    foreach (var last in new[] { open, open + 3, open - 2, open + 1 })
+                        host.Provider.ChangeQuote("XYZ", new Dictionary<CALField, object> { { CALField.Last, last }, { CALField.Volume, volume += 100 } });
                 }
-                Assert.Equal(new[] { 102.0, 103.0 }, chart.BarData.Select(b => b.Close));
+                Assert.Equal(new[] { 111.0, 121.0 }, chart.BarData.Select(b => b.Open));
+                Assert.Equal(new[] { 114.0, 124.0 }, chart.BarData.Select(b => b.High));
+                Assert.Equal(new[] { 109.0, 119.0 }, chart.BarData.Select(b => b.Low));
+                Assert.Equal(new[] { 112.0, 122.0 }, chart.BarData.Select(b => b.Close));
+                Assert.Equal(new[] { 400, 400 }, chart.BarData.Select(b => b.Volume));
                 Assert.True(chart.BarData[0].Date < chart.BarData[1].Date);
                 Assert.Equal("XYZ", chart.CurrentSymbol);
 
