@@ -442,7 +442,7 @@ namespace MarketDataEngine
                 {
                     result.RewardRiskRatio = new NVP("RewardRiskRatio",
                                                      Math.Round(((double) result.MaxReward.Value)/
-                                                                ((double) result.MaxRisk.Value), 2));
+                                                                Math.Abs((double) result.MaxRisk.Value), 2));
                 }
                 else
                 {

@@ -126,7 +126,10 @@ namespace MarketDataEngine.Tests
                 EngineHost.Near(expected(100), host["XYZ"].HstVolatility.Value.Data, 1e-6);
 
                 host.Engine.BarsBack = 50;
+                Assert.Equal(50, host.Engine.BarsBack);
                 EngineHost.WaitUntil(() => Math.Abs(host["XYZ"].HstVolatility.Value.Data - expected(50)) < 1e-6);
+                host.Engine.BarsBack = 100;
+                EngineHost.WaitUntil(() => Math.Abs(host["XYZ"].HstVolatility.Value.Data - expected(100)) < 1e-6);
 
                 host.Load("NEW");
                 EngineHost.WaitUntil(() => !host["NEW"].HstVolatility.Empty);
@@ -173,7 +176,8 @@ namespace MarketDataEngine.Tests
         public void OptionsStatisticsOfTheUnderlyingAndItsIVPerExpiration()
         {
             var data = new MarketData().Stock("XYZ", 100).Options("XYZ", 100, new[] { 24, 52 }, new double[] { 85, 90, 95, 100, 105, 110, 115 })
-                .Bars("XYZ", Enumerable.Range(0, 252).Select(i => 100.0 + i % 5).ToList(), i => 0.2002 + i / 1000.0);
+                .Bars("XYZ", Enumerable.Range(0, 252).Select(i => 100.0 + i % 5).ToList(), i => 0.2002 + i / 1000.0)
+                .Stock("ABC", 50).Options("ABC", 50, new[] { 24 }, new double[] { 50 });
             using (var host = new EngineHost(data))
             {
                 var o = host.LoadCalculated("XYZ", MarketData.OptionSymbol("XYZ", MarketData.Expiry(52), OptionType.Call, 95));
@@ -209,6 +213,13 @@ namespace MarketDataEngine.Tests
                 var put = host[MarketData.OptionSymbol("XYZ", MarketData.Expiry(52), OptionType.Put, 115)];
                 Assert.Equal(new OptionExpirationGroupKey(o), new OptionExpirationGroupKey(put));
                 Assert.Equal(new OptionExpirationGroupKey(o).GetHashCode(), new OptionExpirationGroupKey(put).GetHashCode());
+
+                // an underlying without options statistics history shows none of the previous one's
+                Assert.NotEqual(0, stats.IVRankNetChgPct);
+                Assert.NotEqual(0, stats.IVPercentileNetChgPct);
+                Assert.Null(host.Load("ABC").Error);
+                EngineHost.WaitUntil(() => stats.IV == 0, "the statistics to reset");
+                Assert.Equal(new[] { 0.0, 0, 0, 0 }, new[] { stats.IV, stats.IVRank, stats.IVRankNetChgPct, stats.IVPercentileNetChgPct });
             }
         }
     }

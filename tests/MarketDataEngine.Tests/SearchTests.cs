@@ -121,6 +121,16 @@ namespace MarketDataEngine.Tests
                 Assert.InRange(best.ProbabilityOfProfit.Value, 0, 100);
                 Assert.Equal(best.ProjectedPrice.Value - best.MktPrice.Value, best.ProjectedProfit.Value / 100, 9);
 
+                // the ratio is the reward over the size of the risk, best first
+                model.RankBy = RankingField.Ratio;
+                model.Run();
+                EngineHost.WaitUntil(() => model.Results != null);
+                var ratios = model.Results.Select(r => (double)r.RewardRiskRatio.Value).ToList();
+                Assert.Equal(model.Results.Select(r => Math.Round((double)r.MaxReward.Value / -(double)r.MaxRisk.Value, 2)), ratios);
+                Assert.All(ratios, r => Assert.True(r > 0));
+                Assert.Equal(ratios.OrderByDescending(r => r), ratios);
+                model.RankBy = RankingField.MaxProfit;
+
                 model.EndingDate = MarketData.Expiry(24).AddDays(1);
                 model.Run();
                 EngineHost.WaitUntil(() => model.Results != null);

@@ -108,6 +108,7 @@ namespace MarketDataEngine.Tests
                 Assert.Equal("1.500", Value(new BetaHandler(""), shares).StringValue);
                 Assert.Equal("4,000", Value(new PutVolSingleStockHandler(""), shares).StringValue);
                 Assert.Equal("5,000", Value(new CallVolSingleStockHandler(""), shares).StringValue);
+                Assert.Equal("0.80", Value(new PutCallVolRatioSingleStockHandler(""), shares).StringValue);
                 Assert.Equal(0.25.ToString("0.00 %"), Value(new StockModelVolatilityValue("SV", "", host.Engine), shares).StringValue);
                 Assert.Equal(100.0, Value(new UnderlyingLastHandler(""), shares).Value);
 
@@ -119,6 +120,7 @@ namespace MarketDataEngine.Tests
                 Assert.Equal(average, (double)Value(new AverageVolatilityHandler(""), covered).Value, 9);
 
                 var option = Make(host, single.Symbol.Value, 1);
+                Assert.Null(Value(new PutCallVolRatioSingleStockHandler(""), option).Value);
                 var itm = Math.Round(single.ProbabilityITM_IV.Value, 4);
                 Assert.Equal(itm, Value(new ProbabilityITMHandler(""), option).Value);
                 Assert.Equal(1 - itm, (double)Value(new ProbabilityOTMHandler("OTM", ""), option).Value, 9);

@@ -198,6 +198,9 @@ namespace MarketDataEngine
             IV52WkMin = 0.0;
             IVNetChgPct = 0.0;
             IVPercentile = 0.0;
+            IVRank = 0.0;
+            IVRankNetChgPct = 0.0;
+            IVPercentileNetChgPct = 0.0;
             TotalContractsVolume = 0;
             PutVolume = 0;
             CallVolume = 0;

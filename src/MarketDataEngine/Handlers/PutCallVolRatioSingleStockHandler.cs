@@ -20,7 +20,7 @@ namespace MarketDataEngine
             var value = 0.0;
             foreach (var leg in sw.Spread.Legs)
             {
-                if (InstrumentHelper.IsUnderlying(leg.DataRow))
+                if (!InstrumentHelper.IsUnderlying(leg.DataRow))
                     return new NVP(FieldName, null);
 
                 if (leg.DataRow[putVolFildName].Empty)

@@ -53,7 +53,7 @@ namespace MarketDataEngine
         }
         public int BarsBack { 
             get { return wrapper.BarsBack; }
-            set { if (wrapper.BarsBack != value) { m_histVolCalc.BarsBack = value; if (!string.IsNullOrEmpty(LoadedSymbol)) m_histVolCalc.Reset(); } }
+            set { if (wrapper.BarsBack != value) { wrapper.BarsBack = m_histVolCalc.BarsBack = value; if (!string.IsNullOrEmpty(LoadedSymbol)) m_histVolCalc.Reset(); } }
         }
         public int MaxFuturesLoad { 
             get { return wrapper.MaxFuturesLoad; }
