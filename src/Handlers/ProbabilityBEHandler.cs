@@ -33,11 +33,15 @@ namespace MarketDataEngine
                 {
                     if (optionInstr != null && !optionInstr.ProbabilityBE.Empty)
                         probability = optionInstr.ProbabilityBE.Value;
+                    else
+                        return new NVP(FieldName, "N/A");
                 }
                 else
                 {
                     if (optionInstr != null && !optionInstr.ProbabilityBE_IV.Empty)
                         probability = optionInstr.ProbabilityBE_IV.Value;
+                    else
+                        return new NVP(FieldName, "N/A");
                 }
 
                 return new NVP(FieldName, probability, "P2");

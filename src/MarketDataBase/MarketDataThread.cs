@@ -7,6 +7,7 @@ namespace MarketDataEngine
     internal class MarketDataThread
     {
         Timer _timer;
+        bool _stopped;
 
         public int TimerInterval
         {
@@ -24,13 +25,14 @@ namespace MarketDataEngine
 
         public void StopTimer()
         {
-            lock (_timer) _timer.Stop();
+            lock (_timer) { _stopped = true; _timer.Stop(); }
         }
 
         public void StartTimer()
         {
             lock (_timer)
             {
+                _stopped = false;
                 _timer.Start();
             }
         }
@@ -59,7 +61,8 @@ namespace MarketDataEngine
                         LogHelper.For(this).Error("Exception in timer thread", ex);
                     }
                 }
-                _timer.Start();
+                if (!_stopped)
+                    _timer.Start();
             }
         }
    }

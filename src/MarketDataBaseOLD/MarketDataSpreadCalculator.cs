@@ -64,6 +64,7 @@ namespace MarketDataEngine
 
         private static List<MarketDataSpreadCalculator> sListAllCalcs = new List<MarketDataSpreadCalculator>();
         private object bEnabled = false;
+        private readonly object _enabledLock = new object();
         private string _serializationFile;
         private bool _forceRefresh;
 
@@ -72,7 +73,7 @@ namespace MarketDataEngine
             _autoSubscribeSpreads = AutoSubscribeSpreads;
             _serializationFile = SerializationFile;
 
-            m_outputSynchContext = SynchronizationContext.Current;
+            m_outputSynchContext = SynchronizationContext.Current ?? new SynchronizationContext();
             _outputThreadID = Thread.CurrentThread.ManagedThreadId;
 
             Start();
@@ -89,7 +90,7 @@ namespace MarketDataEngine
             {
                 foreach (MarketDataSpreadCalculator calc in sListAllCalcs)
                 {
-                    lock (calc.bEnabled)
+                    lock (calc._enabledLock)
                     {
                         if (!(bool) calc.bEnabled)
                             continue;
@@ -126,7 +127,7 @@ namespace MarketDataEngine
             try
             {
                 var path = Path.GetDirectoryName(_serializationFile);
-                if (!Directory.Exists(path))
+                if (!string.IsNullOrEmpty(path) && !Directory.Exists(path))
                     Directory.CreateDirectory(path);
 
                 using (FileStream stream = new FileStream(_serializationFile, FileMode.Create))
@@ -198,7 +199,7 @@ namespace MarketDataEngine
 
         protected void FireUpdate(ISpreadWithValues s)
         {
-            var copy = s.Values.Values.Where(nvp => nvp.Dirty).ToList();
+            var copy = s.Values.Values.Where(nvp => nvp.Dirty).Select(nvp => nvp.Clone()).ToList();
 
             if (SpreadTick != null)
             {
@@ -227,7 +228,7 @@ namespace MarketDataEngine
 
         public void Start()
         {
-            lock (bEnabled)
+            lock (_enabledLock)
             {
                 bEnabled = true;
             }
@@ -235,7 +236,7 @@ namespace MarketDataEngine
 
         public void Stop()
         {
-            lock (bEnabled)
+            lock (_enabledLock)
             {
                 bEnabled = false;
             }

@@ -27,6 +27,7 @@ namespace MarketDataEngine
         
         VolatilityApproximator _volApproximator;
         object bEnabled = true;
+        readonly object _enabledLock = new object();
 
         public CoreCalculator(IInstrumentsDataSet ds)
         {
@@ -59,6 +60,8 @@ namespace MarketDataEngine
             get { return _volStrategy; }
             set
             {
+                if (_volStrategy != null)
+                    _volStrategy.StockVolStrategy.DataChanged -= _stockVolStrategy_DataChanged;
                 _volStrategy = value;
                 _volStrategy.StockVolStrategy.DataChanged += _stockVolStrategy_DataChanged;
             }
@@ -147,7 +150,7 @@ namespace MarketDataEngine
 
         public void Start()
 		{
-			lock (bEnabled)
+			lock (_enabledLock)
             {
                 bEnabled = true;
                 _needChainRecalc = true;
@@ -156,7 +159,7 @@ namespace MarketDataEngine
 
         public void Stop()
 		{
-			lock (bEnabled)
+			lock (_enabledLock)
             {
                 bEnabled = false;
                 StockPrice = 0;
@@ -165,7 +168,7 @@ namespace MarketDataEngine
 
 		public void Tick(string CurrentSymbol, IEnumerable<string> OptionSymbols)
         {
-			lock (bEnabled)
+			lock (_enabledLock)
 			{
 				if (!(bool)bEnabled) return;
 
@@ -316,7 +319,7 @@ namespace MarketDataEngine
                         item.ProbabilityOfTouch.Value = OCTools.ProbabilityOfTouch(OCS.OptionType, OCS.AssetPrice, item.Strike.Value, T, stockPrice, OCS.Rate);
 
                         
-                        double break_even = OCS.OptionType == 2 ? item.Strike.Value + OCS.OptionPrice : item.Strike.Value - OCS.OptionPrice;
+                        double break_even = OCS.OptionType == 2 ? item.Strike.Value + premium : item.Strike.Value - premium;
 
                         item.ProbabilityBE.Value = OCTools.ProbabilityOfExpiring(OCS.OptionType, OCS.AssetPrice, break_even, T, stockPrice, OCS.Rate);
 

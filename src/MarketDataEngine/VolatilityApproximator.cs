@@ -60,13 +60,14 @@ namespace MarketDataEngine
             for (int i = 0; i < poptions.Length; i++)
             {
                 double iv = 0;
+                IInstrument twin = coptions.FirstOrDefault(c => c.Strike.Value == poptions[i].Strike.Value);
                 if (poptions[i].IsIvOK())
                 {
                     iv = poptions[i].GetIV();
                 }
-                else if(coptions[i].IsIvOK())
+                else if(twin != null && twin.IsIvOK())
                 {
-                    iv = coptions[i].GetIV();
+                    iv = twin.GetIV();
                 }
                 Strike[i] = poptions[i].Strike.Value;
                 IV[i] = iv;
@@ -78,25 +79,28 @@ namespace MarketDataEngine
                 poptions[i].ApproximatedIV.Value = ret[i];
             }
 
-            for (int i = 0; i < poptions.Length; i++)
+            Strike = new double[coptions.Length];
+            IV = new double[coptions.Length];
+            for (int i = 0; i < coptions.Length; i++)
             {
                 double iv = 0;
+                IInstrument twin = poptions.FirstOrDefault(p => p.Strike.Value == coptions[i].Strike.Value);
                 if (coptions[i].IsIvOK())
                 {
                     iv = coptions[i].GetIV();
                 }
-                else if (poptions[i].IsIvOK())
+                else if (twin != null && twin.IsIvOK())
                 {
-                    iv = poptions[i].GetIV();
+                    iv = twin.GetIV();
                 }
-                Strike[i] = poptions[i].Strike.Value;
+                Strike[i] = coptions[i].Strike.Value;
                 IV[i] = iv;
             }
 
             ret = Fit(PolynomialDegree, Strike, IV);
             if (ret != null)
             {
-                for (int i = 0; i < poptions.Length; i++)
+                for (int i = 0; i < coptions.Length; i++)
                 {
                     coptions[i].ApproximatedIV.Value = ret[i];
                 }

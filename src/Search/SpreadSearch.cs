@@ -311,12 +311,12 @@ namespace MarketDataEngine
             }
             catch (AggregateException ae)
             {
-                throw new Exception(ae.InnerException.Message);
+                throw new Exception(ae.InnerException.Message, ae);
                 
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                throw e;
+                throw;
             }
             return allSearch;
         }
@@ -344,15 +344,15 @@ namespace MarketDataEngine
                     break;
 
                 case RankingField.MaxLoss:
-                    results = allResults.OrderByDescending(r => r.MaxRisk.Value);
+                    results = allResults.OrderByDescending(r => r.MaxRisk.Value as double? ?? double.NegativeInfinity);
                     break;
 
                 case RankingField.MaxProfit:
-                    results = allResults.OrderByDescending(r => r.MaxReward.Value);
+                    results = allResults.OrderByDescending(r => r.MaxReward.Value as double? ?? double.NegativeInfinity);
                     break;
 
                 case RankingField.Ratio:
-                    results = allResults.OrderByDescending(r => r.RewardRiskRatio.Value);
+                    results = allResults.OrderByDescending(r => r.RewardRiskRatio.Value as double? ?? double.NegativeInfinity);
                     break;
 
                 case RankingField.OptionPrice:

@@ -53,6 +53,9 @@ namespace MarketDataEngine.Tests
                 Assert.True(host.Engine.GraphCalculator.CalculatePnLForPriceRange(v, 90, 110, new[] { dates[1] }, host.Volatility, range, true));
                 EngineHost.Near(98, range.XData[40], 0.00005);
                 EngineHost.Near(Payoff(108) - (c1.Bid.Value + c1.Ask.Value - c2.Bid.Value - c2.Ask.Value) / 2 * 100, range.YData[90], 0.05);
+                Assert.True(host.Engine.GraphCalculator.CalculatePnLForPriceRange(v, 90, 110, dates, host.Volatility, range, true));
+                Assert.Equal(2, range.Sets);
+                EngineHost.Near(Payoff(108) - (c1.Bid.Value + c1.Ask.Value - c2.Bid.Value - c2.Ask.Value) / 2 * 100, range.YData[190], 0.05);
 
                 var atPrice = new GraphData(2, host.Engine.GraphCalculator.Points);
                 Assert.True(host.Engine.CalculateGraphYValues(xyz, dates, new[] { v }, 107, atPrice));

@@ -49,7 +49,7 @@ namespace MarketDataEngine.Tests
                 EngineHost.Near(5, o.Intrinsic.Value, 1e-9);
                 EngineHost.Near(mid - 5, o.Extrinsic.Value, 1e-9);
                 EngineHost.Near(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95, t, MarketData.Vol, MarketData.Rate), o.ProbabilityITM.Value, 0.0005);
-                EngineHost.Near(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95 + o.TV.Value, t, MarketData.Vol, MarketData.Rate), o.ProbabilityBE.Value, 0.0005);
+                EngineHost.Near(OCTools.ProbabilityOfExpiring(OT.CALL, 100, 95 + mid, t, MarketData.Vol, MarketData.Rate), o.ProbabilityBE.Value, 0.0005);
                 EngineHost.Near(o.ProbabilityITM.Value, o.ProbabilityITM_IV.Value, 0.005);
                 Assert.Equal(1, o.ProbabilityOfTouch.Value);
                 var otm = host[MarketData.OptionSymbol("XYZ", MarketData.Expiry(40), OptionType.Put, 90)];
@@ -77,6 +77,8 @@ namespace MarketDataEngine.Tests
                 host.Provider.ChangeQuote("XYZ", new Dictionary<CALField, object> { { CALField.Last, 101m }, { CALField.ClosePrice, 101m } });
                 EngineHost.WaitUntil(() => o.Intrinsic.Value == 6, "price " + o.Intrinsic.Value);
                 Assert.True(o.IVOnMid.Value.Data < 0.24, "the same price is a lower volatility above");
+                // the break-even is the strike plus the premium paid, the ask here
+                EngineHost.WaitUntil(() => Math.Abs(OCTools.ProbabilityOfExpiring(OT.CALL, 101, 95 + o.Ask.Value, Years(o), MarketData.Vol, MarketData.Rate) - o.ProbabilityBE.Value) < 0.0005, "break-even on the premium");
             }
         }
 
@@ -161,11 +163,18 @@ namespace MarketDataEngine.Tests
         {
             var strikes = Enumerable.Range(16, 9).Select(i => 5.0 * i).ToArray();
             Func<double, double> smile = k => k == 100 ? 0.30 : 0.25 + 0.0001 * (k - 100) * (k - 100);
-            using (var host = new EngineHost(new MarketData().Stock("XYZ", 100).Options("XYZ", 100, new[] { 40 }, strikes, smile)))
+            var expiry = MarketData.Expiry(40);
+            var callOnly = Math.Round(MarketData.ModelPrice(100, OptionType.Call, 125, expiry, smile(125)), 6);
+            var data = new MarketData().Stock("XYZ", 100).Options("XYZ", 100, new[] { 40 }, strikes, smile)
+                .Quote(MarketData.OptionSymbol("XYZ", expiry, OptionType.Call, 125), 3, "UnderlyingSymbol", "XYZ", "Root", "XYZ", "Expiry", expiry.ToString("yyyy-MM-dd"),
+                    "Strike", 125, "OptionType", 2, "OptionStyle", 2, "Divisor", 100, "Bid", callOnly - 0.01, "Ask", callOnly + 0.01);
+            using (var host = new EngineHost(data))
             {
                 host.LoadCalculated("XYZ", Call);
-                var calls = strikes.Select(k => host[MarketData.OptionSymbol("XYZ", MarketData.Expiry(40), OptionType.Call, k)]).ToList();
-                EngineHost.WaitUntil(() => calls.All(c => !c.ApproximatedIV.Empty));
+                var calls = strikes.Select(k => host[MarketData.OptionSymbol("XYZ", expiry, OptionType.Call, k)]).ToList();
+                var puts = strikes.Select(k => host[MarketData.OptionSymbol("XYZ", expiry, OptionType.Put, k)]).ToList();
+                // a strike with a call and no put leaves the puts fitted too
+                EngineHost.WaitUntil(() => calls.All(c => !c.ApproximatedIV.Empty) && puts.All(p => !p.ApproximatedIV.Empty));
                 Assert.All(calls.Where(c => c.Strike.Value <= 80), c => Assert.Equal(c.IVOnMid.Value.Data, c.ApproximatedIV.Value, 2));
                 var atm = calls.Single(c => c.Strike.Value == 100);
                 Assert.InRange(atm.ApproximatedIV.Value, 0.25, 0.29);

@@ -158,12 +158,14 @@ namespace MarketDataEngine.Tests
 
         public IInstrument this[string symbol] => DataSet.Instruments.BySymbol(symbol);
 
-        public LoadCompletedEventArgs Load(string symbol, bool back = false, object userData = null)
+        /// <summary>Loads the chain and waits for its completion; the load's tasks run on the scheduler given, if any.</summary>
+        public LoadCompletedEventArgs Load(string symbol, bool back = false, object userData = null, TaskScheduler scheduler = null)
         {
             var done = new TaskCompletionSource<LoadCompletedEventArgs>();
             LoadChainCompletedEventHandler handler = (s, e) => done.TrySetResult(e);
             if (back) Engine.BackLoadChainCompleted += handler; else Engine.LoadChainCompleted += handler;
-            if (back) Engine.BackLoadChainAsync(symbol, userData); else Engine.LoadChainAsync(symbol);
+            Action load = () => { if (back) Engine.BackLoadChainAsync(symbol, userData); else Engine.LoadChainAsync(symbol); };
+            if (scheduler == null) load(); else Task.Factory.StartNew(load, CancellationToken.None, TaskCreationOptions.None, scheduler).Wait();
             Assert.True(done.Task.Wait(15000), "the load did not complete");
             if (back) Engine.BackLoadChainCompleted -= handler; else Engine.LoadChainCompleted -= handler;
             return done.Task.Result;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using AnalyzerInterface;
 using OptionsCache;
 using TradeStation.MarketData.Interop.CAL;
@@ -91,7 +92,7 @@ namespace MarketDataEngine.Tests
         }
 
         [Fact]
-        public void AnUnknownSymbolOrADisconnectedServiceFailsTheLoadWithItsText()
+        public void AnUnknownSymbolADisconnectedServiceOrATimeoutFailsTheLoadWithItsText()
         {
             using (var host = new EngineHost(Chain()))
             {
@@ -99,6 +100,14 @@ namespace MarketDataEngine.Tests
                 host.Provider.Connection.Disconnect();
                 Assert.Equal("Disconnected", host.Load("XYZ").Error);
                 Assert.Null(host["XYZ"]);
+
+                // a load that times out is given up: it adds no options later
+                host.Provider.Connection.Connect();
+                host.Engine.Timeout = 0;
+                // its tasks run one at a time, so the timeout is taken before the loader starts
+                Assert.Equal("Timeout Loading Chain", host.Load("XYZ", scheduler: new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler).Error);
+                Thread.Sleep(500);
+                Assert.Empty(host.DataSet.Instruments.OptionsForUnderlying("XYZ"));
             }
         }
 

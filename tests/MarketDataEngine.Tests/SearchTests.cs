@@ -54,6 +54,7 @@ namespace MarketDataEngine.Tests
         private readonly IInstrumentsCache _instruments;
         public OptionType Type = OptionType.Call;
         public bool Fail;
+        public bool Calendars;
 
         public VerticalsBuilder(IInstrumentsCache instruments)
         {
@@ -81,6 +82,18 @@ namespace MarketDataEngine.Tests
                     yield return s;
                 }
             }
+            if (Calendars)
+                foreach (var strike in _instruments.OptionsForUnderlying(symbol).Where(o => o.OptType.Value == Type).GroupBy(o => o.Strike.Value))
+                {
+                    var byExpiry = strike.OrderBy(o => o.Expiration.Value).ToList();
+                    if (byExpiry.Count < 2)
+                        continue;
+                    var s = new Spread();
+                    s.Legs.Add(new Spread.Leg(byExpiry[0], -1));
+                    s.Legs.Add(new Spread.Leg(byExpiry[1], 1));
+                    s.RecognizeSpread();
+                    yield return s;
+                }
         }
     }
 
@@ -129,6 +142,16 @@ namespace MarketDataEngine.Tests
                 Assert.Equal(model.Results.Select(r => Math.Round((double)r.MaxReward.Value / -(double)r.MaxRisk.Value, 2)), ratios);
                 Assert.All(ratios, r => Assert.True(r > 0));
                 Assert.Equal(ratios.OrderByDescending(r => r), ratios);
+                // calendars have no max gain, so no ratio: they rank last
+                builder.Calendars = true;
+                model.NumResults = 100;
+                model.Run();
+                EngineHost.WaitUntil(() => model.Results != null || model.Error != null);
+                Assert.Null(model.Error);
+                Assert.Equal("Calendar", model.Results.Last().Strategy);
+                Assert.Equal("N/A", model.Results.Last().RewardRiskRatio.Value);
+                builder.Calendars = false;
+                model.NumResults = 3;
                 model.RankBy = RankingField.MaxProfit;
 
                 model.EndingDate = MarketData.Expiry(24).AddDays(1);

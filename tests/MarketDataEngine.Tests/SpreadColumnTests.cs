@@ -24,10 +24,17 @@ namespace MarketDataEngine.Tests
 
         public static ISpread Make(EngineHost host, params object[] legs)
         {
+            var s = Unrecognized(host, legs);
+            s.RecognizeSpread();
+            return s;
+        }
+
+        /// <summary>The legs as given, before recognition joins the legs of one instrument and drops those without a ratio.</summary>
+        private static ISpread Unrecognized(EngineHost host, params object[] legs)
+        {
             var s = new Spread();
             for (int i = 0; i < legs.Length; i += 2)
                 s.Legs.Add(new Spread.Leg(host[(string)legs[i]], (int)legs[i + 1]));
-            s.RecognizeSpread();
             return s;
         }
 
@@ -56,6 +63,17 @@ namespace MarketDataEngine.Tests
         }
 
         private static NVP Value(HandlerBase h, ISpread s) => h.Process(new SpreadWithValues(s));
+
+        /// <summary>Runs what is posted at once, on the thread that posts it.</summary>
+        private class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => d(state);
+        }
+
+        private class AverageLast : AverageSumHandler
+        {
+            public AverageLast() : base("Last") { }
+        }
 
         [Fact]
         public void ColumnsOfAVerticalAndARatioSpreadAgreeWithTheirLegs()
@@ -118,6 +136,7 @@ namespace MarketDataEngine.Tests
                 Assert.Equal(Math.Round(100 - Math.Round(c.Delta.Value * 100, 2), 2), Value(new DeltaHandler("D", "", null), covered).Value);
                 var average = (c.ApproximatedIV.Value + InstrumentHelper.GetHistVolatility(stock)) / 2;
                 Assert.Equal(average, (double)Value(new AverageVolatilityHandler(""), covered).Value, 9);
+                Assert.Equal(stock.Last.Value - c.Last.Value, (double)Value(new AverageLast(), covered).Value, 9);
 
                 var option = Make(host, single.Symbol.Value, 1);
                 Assert.Null(Value(new PutCallVolRatioSingleStockHandler(""), option).Value);
@@ -129,7 +148,12 @@ namespace MarketDataEngine.Tests
                 Assert.Equal(single.PercentToDouble.Value / 100, Value(new PercentToDoubleHandler(""), option).Value);
                 Assert.Equal(single.IVOnMid.Value.Data.ToString("0.00 %"), Value(new ImpliedVolatilityHandler("IV", "", host.Volatility), option).StringValue);
                 Assert.Equal("Implied", Value(new OptionModelVolatilityStrategy("OV", "", host.Volatility), option).Value);
-                Assert.Equal("Parity", Value(new ImpliedVolatilityHandler("IV", "", host.Volatility), Make(host, "XYZ CHEAP", 1)).Value);
+                var cheap = Make(host, "XYZ CHEAP", 1);
+                Assert.Equal("Parity", Value(new ImpliedVolatilityHandler("IV", "", host.Volatility), cheap).Value);
+                // no implied volatility, so no probabilities on it
+                Assert.Equal("N/A", Value(new ProbabilityITMHandler(""), cheap).Value);
+                Assert.Equal("N/A", Value(new ProbabilityOTMHandler("OTM", ""), cheap).Value);
+                Assert.Equal("N/A", Value(new ProbabilityBEHandler(""), cheap).Value);
             }
         }
 
@@ -152,6 +176,10 @@ namespace MarketDataEngine.Tests
                 var lossy = new RealPositionSpread { TradeCost = 100 };
                 lossy.Legs.Add(new Spread.Leg(c1, 1));
                 Assert.Equal(Constants.DownColor, Value(new RealSpreadEstimatedClosingPLHandler("EPL", ""), lossy).ForeColor);
+                var unknownCost = new RealPositionSpread();
+                unknownCost.Legs.Add(new Spread.Leg(c1, 1));
+                Assert.Equal("Err", Value(new RealSpreadEstimatedClosingPLHandler("EPL", ""), unknownCost).Value);
+                Assert.Equal("Err", Value(new RealSpreadEstimatedClosingPLPercentHandler("EPL%", ""), unknownCost).Value);
 
                 var user = new UserPricedSpread { UserPrice = 2.5 };
                 user.Legs.Add(new UserPricedLeg(c1, 1) { UserPrice = 3.0 });
@@ -196,6 +224,21 @@ namespace MarketDataEngine.Tests
                     Assert.DoesNotContain("NOBETA", host.Wrapper.GetSubscribedSymbols());
                     manual.Dispose();
 
+                    // made on a thread without a synchronization context, it still hands on its batches and ticks
+                    MarketDataSpreadCalculator bare = null;
+                    var maker = new Thread(() => bare = new MarketDataSpreadCalculator(false));
+                    maker.Start();
+                    maker.Join();
+                    bare.Stop();
+                    bare.AddHandler(new BidHandler("Bid"), true);
+                    int bareBatches = 0, bareTicks = 0;
+                    bare.OnBatch += (s, begin) => Interlocked.Increment(ref bareBatches);
+                    bare.SpreadTick += e => Interlocked.Increment(ref bareTicks);
+                    bare.AddSpread(stock);
+                    bare.Refresh(true);
+                    EngineHost.WaitUntil(() => bareBatches == 2 && bareTicks == 1, "the ticks of a calculator made without a context");
+                    bare.Dispose();
+
                     string c1 = Opt(24, OptionType.Call, 100), c2 = Opt(24, OptionType.Call, 105);
                     var v = Make(host, c1, 1, c2, -1);
                     calc.AddSpread(v);
@@ -230,6 +273,14 @@ namespace MarketDataEngine.Tests
                     calc.Start();
                     host.Provider.ChangeQuote(c2, new Dictionary<CALField, object> { { CALField.Ask, (decimal)host[c2].Ask.Value + 0.05m } });
                     EngineHost.WaitUntil(() => { lock (ticks) return ticks.Count > 0; }, "the engine's timer");
+
+                    // an engine disposed from within its own tick stops its timer
+                    int begun = 0;
+                    calc.OutputSynchContext = new InlineContext();
+                    calc.OnBatch += (s, begin) => { if (begin && Interlocked.Increment(ref begun) == 1) host.Engine.Dispose(); };
+                    EngineHost.WaitUntil(() => begun > 0, "a tick");
+                    Thread.Sleep(1000);
+                    Assert.Equal(1, begun);
 
                     calc.RemoveAllSpreads();
                     Assert.Empty(calc.GetSpreads());
@@ -338,6 +389,8 @@ namespace MarketDataEngine.Tests
                     Make(host, Opt(24, OptionType.Put, 90), 1, Opt(24, OptionType.Put, 95), -1, Opt(24, OptionType.Call, 105), -1, Opt(24, OptionType.Call, 110), 1),
                     Make(host, "XYZ", 100, Opt(24, OptionType.Call, 105), -1),
                     Make(host, Opt(24, OptionType.Call, 100), -1, Opt(52, OptionType.Call, 100), 1),
+                    Unrecognized(host, Opt(24, OptionType.Call, 100), 1, Opt(24, OptionType.Call, 100), -1, Opt(24, OptionType.Call, 105), 1),
+                    Unrecognized(host, Opt(24, OptionType.Call, 100), 1, Opt(24, OptionType.Call, 105), 0),
                 };
                 var failures = new List<string>();
                 // These two sum HstVolatility and VIXVolatility as plain doubles; the calculators store them with a status.

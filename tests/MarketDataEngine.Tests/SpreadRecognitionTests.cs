@@ -94,6 +94,7 @@ namespace MarketDataEngine.Tests
             Assert.Equal(Side.Buy, s.Side);
             Assert.StartsWith("Vertical 1 @ ", s.GetDescription());
             Assert.EndsWith(", 100/110 Calls", s.GetDescription());
+            Assert.False(s.HasNonStandardOptionLeg());
         }
     }
 }

@@ -45,7 +45,7 @@ namespace MarketDataEngine
         public void Run()
         {
             if (streamQuery == null) return;
-            stream = streamQuery.Subscribe(q => barHandler(q), ex => Run(), () => { });
+            stream = streamQuery.Subscribe(q => barHandler(q), ex => errorHandler(symbol, ex), () => { });
         }
 
         public void Close()
@@ -131,6 +131,7 @@ namespace MarketDataEngine
         private int barsBack = 50;
         private BindingList<ChartBar> currentData = new BindingList<ChartBar>();
         private BarStream stream = null;
+        private int barCount = 0;
 
         #endregion
 
@@ -139,7 +140,7 @@ namespace MarketDataEngine
         public BarChartProvider(CALMarketDataProvider mdp)
         {
             this.mdp = mdp;
-            _outputSynchContext = SynchronizationContext.Current;
+            _outputSynchContext = SynchronizationContext.Current ?? new SynchronizationContext();
             _outputThreadID = Thread.CurrentThread.ManagedThreadId;
         }
 
@@ -163,6 +164,12 @@ namespace MarketDataEngine
 
         private void UpdateChartData(ChartBar r)
         {
+            var same = currentData.ToList().FindIndex(b => b.Date == r.Date);
+            if (same != -1)
+            {
+                currentData[same] = r;
+                return;
+            }
 
             if (currentData.Count >= BarsBack)
                 currentData.RemoveAt(0);
@@ -203,7 +210,6 @@ namespace MarketDataEngine
 
         private void OnBar(IntradayBar b)
         {
-            var refCnt = 0;
             if ((b.Status & BarStatus.IsRealtime) != 0)
             {
                 var cb = new ChartBar
@@ -214,7 +220,7 @@ namespace MarketDataEngine
                     Low = b.Low,
                     Close = b.Close,
                     Volume = (int)b.TotalVolume,
-                    ID = refCnt.ToString(),
+                    ID = (barCount++).ToString(),
                     EndSession = (b.Status & BarStatus.EndOfSession) != 0
                 };
                 DoUpdateData(cb);

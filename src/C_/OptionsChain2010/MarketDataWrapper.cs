@@ -58,10 +58,13 @@ namespace MarketDataEngine
 
         private void reconnected()
         {
-            foreach (var ct in this._dicSubs)
+            lock (this._dicSubs)
             {
-                ct.Value.Close();
-                ct.Value.Run();
+                foreach (var ct in this._dicSubs)
+                {
+                    ct.Value.Close();
+                    ct.Value.Run();
+                }
             }
         }
 
@@ -203,7 +206,8 @@ namespace MarketDataEngine
                 {
                     LogHelper.For(this).Error("Can not load chain because application disconnected");
                     var e = new AsyncCompletedEventArgs(new Exception(MarketDataEngine.Properties.Resources.Disconnected), false, tag);
-                    LoadChainCompleted(this, e);
+                    if (LoadChainCompleted != null)
+                        LoadChainCompleted(this, e);
                     return;
                 }
 
@@ -216,8 +220,11 @@ namespace MarketDataEngine
                 {
                     // Notify any observers we're done loading, this must be on the UI thread to ensure no
                     // cross threading exception occurs.                    
-                    _pendingTask = null;
-                    _pendingTokenSource = null;
+                    if (_pendingTask == tsk)
+                    {
+                        _pendingTask = null;
+                        _pendingTokenSource = null;
+                    }
                     if(LoadChainCompleted != null)
                     {
                         var isCancelled = tsk.Result is OperationCanceledException;
@@ -366,12 +373,21 @@ namespace MarketDataEngine
         {
             var task = Task.Factory.StartNew(() =>
             {
-                deleteHistorySync(symbols);
+                Exception error = null;
+                try
+                {
+                    deleteHistorySync(symbols);
 
-                queryHistoryAsync(symbols, 1, ChartResolutionUnit.Day, 252);
+                    queryHistoryAsync(symbols, 1, ChartResolutionUnit.Day, 252);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                    LogHelper.For(this).Error("Exception loading history", ex);
+                }
 
                 if (LoadHistoryCompleted != null)
-                    LoadHistoryCompleted(this, new AsyncCompletedEventArgs(null, false, null));
+                    LoadHistoryCompleted(this, new AsyncCompletedEventArgs(error, false, null));
             });
         }
 
@@ -405,7 +421,7 @@ namespace MarketDataEngine
                     }
                     try
                     {
-                        udies = mdp.GetBars<UnderlyingBar>(symbol, new BarQueryCriteria(size, unit, ChartType.Bar, null, barsBack))
+                        udies = mdp.GetBars<UnderlyingBar>((string)s, new BarQueryCriteria(size, unit, ChartType.Bar, null, barsBack))
                             .TakeWhile(b => (b.Status & BarStatus.Verified) == 0)
                             .ToEnumerable()
                             .OrderBy(b => b.TimeStamp)
@@ -706,6 +722,7 @@ namespace MarketDataEngine
                 {
                     if (!taskContent.Wait(this.Timeout)) // Wait for timeout
                     {
+                        cts.Cancel(); // Stop the worker
                         return new TimeoutException("Timeout Loading Chain"); // We timed out
                     }
                 }
@@ -1390,7 +1407,7 @@ namespace MarketDataEngine
                 // Result gets posted on separate thread
                 stream = streamQuery.Subscribe(
                     q => quoteHandler(q),
-                    ex => Run(),
+                    ex => errorHandler(symbol, ex),
                     () => { }
                    );
             }

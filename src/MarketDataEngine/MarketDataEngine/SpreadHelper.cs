@@ -177,7 +177,7 @@ namespace MarketDataEngine
 
 		public static bool HasNonStandardOptionLeg(this ISpread s)
 		{
-			return s.Legs.Where(l => !l.DataRow.IsStandardOption()).Count() == 0;
+			return s.Legs.Where(l => !l.DataRow.IsStandardOption()).Count() > 0;
 		}
 
 		public static bool HasIndexLeg(this ISpread s)

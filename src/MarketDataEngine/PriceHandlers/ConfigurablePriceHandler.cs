@@ -20,6 +20,13 @@ namespace MarketDataEngine
             if (nvp.Value == null || !(nvp.Value is double))
                 return nvp;
 
+            if (this.SingleSpreadPrice)
+            {
+                int q = sw.Spread.SpreadRatiosGCD();
+                if (q != 0)
+                    nvp.Value = (double)nvp.Value / q;
+            }
+
             NVP prevNVP;
             if (sw.Values.TryGetValue(this.FieldName, out prevNVP) && prevNVP.Value != null && prevNVP.Value is double)
             {
@@ -33,13 +40,6 @@ namespace MarketDataEngine
                 }
                 else
                     nvp.UseForeColor = false;
-            }
-
-            if (this.SingleSpreadPrice)
-            {
-                int q = sw.Spread.SpreadRatiosGCD();
-                if (q != 0)
-                    nvp.Value = (double)nvp.Value / q;
             }
 
             return nvp;

@@ -20,11 +20,10 @@ namespace MarketDataEngine
                 if (sl.DataRow[this.FieldName].Empty)
                     return new NVP(this.FieldName, null);
                 v = (sl.DataRow[this.FieldName] as Synchronized<double>).Value;
-                sum += sl.Ratio * v;
                 if (sl.DataRow.IsOption())
                 {
                     multiplier = sl.DataRow.ContractSize.Value;
-                    sum *= multiplier;
+                    sum += sl.Ratio * v * multiplier;
                 }
                 else if (sl.DataRow.IsUnderlying())
                 {

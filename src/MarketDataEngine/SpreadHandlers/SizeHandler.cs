@@ -33,6 +33,8 @@ namespace MarketDataEngine
                         return new NVP(this.FieldName, null);
                     size = (sl.DataRow[this.sellSizeField] as Synchronized<int>).Value;
                 }
+                else
+                    continue;
                 Min = System.Math.Min(Min, size / System.Math.Abs(sl.Ratio));
             }
             return new NVP(this.FieldName, Min, "#,0");

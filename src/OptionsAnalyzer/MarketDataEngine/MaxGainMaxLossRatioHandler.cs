@@ -39,6 +39,8 @@ namespace MarketDataEngine
                     maxGain = (double)maxGainRes.Value;
                     maxLoss = (double)maxLossRes.Value;
                 }
+                else
+                    return new NVP(FieldName, "N/A");
 
                 var res = Math.Abs(maxGain)/Math.Abs(maxLoss);
                 return new NVP(FieldName, res, "#,0.00");
@@ -75,6 +77,8 @@ namespace MarketDataEngine
                     maxGain = (double)maxGainRes.Value;
                     maxLoss = (double)maxLossRes.Value;
                 }
+                else
+                    return new NVP(FieldName, "N/A");
 
                 var res = Math.Abs(maxLoss)/Math.Abs(maxGain);
                 return new NVP(FieldName, res, "#,0.00");

@@ -34,11 +34,15 @@ namespace MarketDataEngine
                 {
                     if (optionInstr != null && !optionInstr.ProbabilityITM.Empty)
                         probability = optionInstr.ProbabilityITM.Value;
+                    else
+                        return new NVP(FieldName, "N/A");
                 }
                 else
                 {
                     if (optionInstr != null && !optionInstr.ProbabilityITM_IV.Empty)
                         probability = optionInstr.ProbabilityITM_IV.Value;
+                    else
+                        return new NVP(FieldName, "N/A");
                 }
 				probability = Math.Round(probability, 4);
 				if (probability == 1 || probability ==0)

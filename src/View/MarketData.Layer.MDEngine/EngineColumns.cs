@@ -149,7 +149,7 @@ namespace MarketDataEngine
             double cc = SpreadHelper.GetClosingCost(rs, UseMidPoint); //Estimated Clsosing Cost
             double tc = rs.TradeCost * SpreadHelper.GetContractSize(rs); //Trade Cost
 
-            if (tc == double.MinValue)
+            if (rs.TradeCost == double.MinValue)
                 return new NVP(FieldName, "Err");
 
             double pl = cc - tc;
@@ -184,7 +184,10 @@ namespace MarketDataEngine
             var rs = sw.Spread as RealPositionSpread;
             if (rs == null)
                 return new NVP(FieldName, null);
-            var pl = CalculateValue(Convert.ToDouble(base.Process(sw).Value), Math.Abs(rs.TradeCost) * SpreadHelper.GetContractSize(rs));
+            var closingPL = base.Process(sw).Value;
+            if (!(closingPL is double))
+                return new NVP(FieldName, closingPL);
+            var pl = CalculateValue((double)closingPL, Math.Abs(rs.TradeCost) * SpreadHelper.GetContractSize(rs));
             return new NVP(FieldName, pl, "0.00 %");
         }
 

@@ -53,6 +53,7 @@ namespace MarketDataEngine
                 if (m_sets < value)
                 {
                     m_sets = value;
+                    m_MaxSets = Math.Max(m_MaxSets, value);
                     Allocate();
                 }
                 else
@@ -68,6 +69,7 @@ namespace MarketDataEngine
                 if (m_points < value)
                 {
                     m_points = value;
+                    m_MaxPoints = Math.Max(m_MaxPoints, value);
                     Allocate();
                 }
                 else

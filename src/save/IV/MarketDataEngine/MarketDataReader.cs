@@ -40,6 +40,7 @@ namespace MarketDataEngine
 		static List<MarketDataReader> sListAllCalcs = new List<MarketDataReader>();
 
 		object bEnabled = false;
+		readonly object _enabledLock = new object();
 
 		SynchronizationContext m_outputSynchContext;
 
@@ -63,7 +64,7 @@ namespace MarketDataEngine
 
 		public MarketDataReader(IInstrumentsCache table)
 		{
-            m_outputSynchContext = SynchronizationContext.Current;
+            m_outputSynchContext = SynchronizationContext.Current ?? new SynchronizationContext();
 
             dataTable = table;
 
@@ -120,14 +121,14 @@ namespace MarketDataEngine
                 return;
 
             // copy current values into list and fire event
-            IEnumerable<NVP> copy = s.Values.Values.ToList();
+            IEnumerable<NVP> copy = s.Values.Values.Select(v => v.Clone()).ToList();
 
             m_outputSynchContext.Post(state => this.DataTick(new DataTickEventArgs(s.Symbol, copy)), s);
         }
 
 		public void Start()
 		{
-			lock (bEnabled)
+			lock (_enabledLock)
 			{
 				bEnabled = true;
 			}
@@ -135,7 +136,7 @@ namespace MarketDataEngine
 
 		public void Stop()
 		{
-			lock (bEnabled)
+			lock (_enabledLock)
 			{
 				bEnabled = false;
 			}
@@ -145,9 +146,12 @@ namespace MarketDataEngine
 		{
 			List<string> col = new List<string>();
 
-			foreach (SymbolWithValues it in m_lstSymbols)
+			lock (m_lstSymbols)
 			{
-				col.Add(it.Symbol);
+				foreach (SymbolWithValues it in m_lstSymbols)
+				{
+					col.Add(it.Symbol);
+				}
 			}
 
 			return col.ToArray();
@@ -210,7 +214,7 @@ namespace MarketDataEngine
 
 		public void Refresh()
 		{
-			lock (bEnabled)
+			lock (_enabledLock)
 			{
 				if (!(bool)bEnabled)
 					return;

@@ -22,7 +22,7 @@ namespace MarketDataEngine
 			if ((double)nvp.Value == 0d)
 				return new NVP(FieldName, null);
 
-			nvp.Value = Math.Round((double)nvp.Value / 100d, 2);
+			nvp.Value = Math.Round((double)nvp.Value, 2) / 100d;
 			nvp.StringValue = nvp.FormatValue("0.00 %");
 
 			return nvp;

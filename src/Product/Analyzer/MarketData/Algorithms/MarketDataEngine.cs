@@ -236,6 +236,7 @@ namespace MarketDataEngine
         public void CalculateGraphSynch(IInstrument iUnderlier, DateTime[] dates, ISpread[] arrSpreads, object Tag)
         {
             GraphData data = new GraphData(dates.Length, m_graphCalc.Points);
+            Exception failure = null;
 
             try
             {
@@ -245,10 +246,11 @@ namespace MarketDataEngine
             catch (System.Exception error)
             {
                 data = null;
+                failure = error;
                 LogHelper.For(this).Error("Exception calculating graph", error);
             }
             if (GraphCompleted != null)
-                GraphCompleted(this, new GraphCompletedEventArgs(data, null, Tag));
+                GraphCompleted(this, new GraphCompletedEventArgs(data, failure, Tag));
         }
 
         public void CalculateGraphAsynch(IInstrument iUnderlier, DateTime[] dates, ISpread[] arrSpreads, object Tag)
@@ -281,7 +283,7 @@ namespace MarketDataEngine
             }).ContinueWith((tsk) =>
             {
                 if (GraphCompleted != null)
-                    GraphCompleted(this, new GraphCompletedEventArgs(data, null, Tag));
+                    GraphCompleted(this, new GraphCompletedEventArgs(data, tsk.Result, Tag));
 
             }, m_uiScheduler);
 
@@ -580,7 +582,7 @@ namespace MarketDataEngine
             }
             catch (System.Exception e)
             {
-                LogHelper.For(this).Error("Exception in Core calculation for: {0}" + this.LoadedSymbol, e);
+                LogHelper.For(this).Error("Exception in Core calculation for: " + this.LoadedSymbol, e);
             }
         }
 
@@ -602,6 +604,11 @@ namespace MarketDataEngine
         protected virtual void Dispose(bool disposing)
         {
             m_thread.StopTimer();
+            MarketDataSpreadCalculator.SpreadAdded -= MarketDataSpreadCalculator_SpreadAdded;
+            MarketDataSpreadCalculator.SpreadRemoving -= MarketDataSpreadCalculator_SpreadRemoving;
+            MarketDataSpreadCalculator.AllSpreadsRemoving -= MarketDataSpreadCalculator_AllSpreadsRemoving;
+            MarketDataSpreadCalculator.SubscribeAllSymbols -= MarketDataSpreadCalculator_SubscribeAllSymbols;
+            MarketDataSpreadCalculator.UnsubscribeAllSymbols -= MarketDataSpreadCalculator_UnsubscribeAllSymbols;
             wrapper.Dispose();
         }
 

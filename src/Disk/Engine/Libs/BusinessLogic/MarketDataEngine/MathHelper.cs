@@ -26,7 +26,7 @@ namespace MarketDataEngine.Utils
 			try
 			{
 				if (Value1 == 0 || Value2 == 0)
-					throw (new ArgumentOutOfRangeException());
+					return Math.Abs(Value1) + Math.Abs(Value2);
 				// These 2 lines of code allow you to enter negative numbers for Value1 and 
 				// Value2 (when negative numbers are used divison does not work properly)
 				a = Math.Abs(Value1);
