@@ -133,7 +133,7 @@ namespace MarketDataEngine
                 using (FileStream stream = new FileStream(_serializationFile, FileMode.Create))
                 {
                     BinaryFormatter bin = new BinaryFormatter();
-                    IDictionary<string, object>[] toSerial = m_lstHandlers.Values.Select(h => (Dictionary<string, object>)h.Overrides).ToArray();
+                    IDictionary<string, object>[] toSerial = m_lstHandlers.Values.Select(h => h.Overrides).ToArray();
                     bin.Serialize(stream, toSerial);
                 }
             }
@@ -171,7 +171,7 @@ namespace MarketDataEngine
                             {
                                 if (kvp.Key != "FieldName")
                                 {
-                                    ((Dictionary<string, object>)m_lstHandlers[fieldName].Overrides)[kvp.Key] = kvp.Value;
+                                    m_lstHandlers[fieldName].Overrides[kvp.Key] = kvp.Value;
                                     m_lstHandlers[fieldName].PropertyUpdated(kvp.Key);
                                 }
                             }
@@ -192,7 +192,7 @@ namespace MarketDataEngine
 
             m_outputSynchContext.Post((state) =>
             {
-                OnBatch((object)this, begin);
+                OnBatch(this, begin);
             }
             , begin);
         }

@@ -74,7 +74,7 @@ namespace MarketDataEngine
         private int maxStrikesToLoad = 500;
         private int maxExpirationsToLoad = 99;
         public CALMarketDataProvider Provider { get { return this.mdp; } }
-        private int _proximityOnFutures = 9;
+        private int _proximityOnFutures = DefaultFutures;
 
         public int MaxFuturesLoad
         {

@@ -348,7 +348,7 @@ namespace MarketDataEngine
             PutCallRatio = Math.Round((double)vs.PutVolume / (double)vs.CallVolume, 2);
             PutOpenInterest = vs.PutOpInterest;
             CallOpenInterest = vs.CallOpInterest;
-            PutCallOpenInterestRatio = Math.Round(vs.PutOpInterest / (double)vs.CallOpInterest, 2);
+            PutCallOpenInterestRatio = Math.Round(vs.PutOpInterest / vs.CallOpInterest, 2);
             AveragePutVolume = Math.Round(hrlist.Average(hr => hr.HR_PutVolume.Value), 0);
             AverageCallVolume = Math.Round(hrlist.Average(hr => hr.HR_CallVolume.Value), 0);
             AverageContractsVolume = Math.Round(AveragePutVolume + AverageCallVolume, 0);
